@@ -1,3 +1,4 @@
+using Library;
 using Lidgren.Network;
 using System;
 using System.Collections.Generic;
@@ -21,7 +22,7 @@ namespace Ellaren.Adapt
             IAbility abilityObject = abilityData[(playerId, ability)];
 
             NetOutgoingMessage ability0 = Program.server.CreateMessage();
-            ability0.Write((byte)PackType.Ability);
+            ability0.Write((int)PackType.Ability);
             ability0.Write((int)ability);
 
             switch (ability)
@@ -89,7 +90,7 @@ namespace Ellaren.Adapt
                         Task.Delay(5000).ContinueWith(x =>
                         {
                             NetOutgoingMessage ability4 = Program.server.CreateMessage();
-                            ability4.Write((byte)PackType.Ability);
+                            ability4.Write((int)PackType.Ability);
                             ability4.Write((int)ability);
                             ability4.Write((bool)true);
                             ability4.Write(playerId);
@@ -114,7 +115,7 @@ namespace Ellaren.Adapt
                         {
                             abilityObject.IsActive = false;
                             NetOutgoingMessage ability4 = Program.server.CreateMessage();
-                            ability4.Write((byte)PackType.Ability);
+                            ability4.Write((int)PackType.Ability);
                             ability4.Write((int)ability);
                             ability4.Write((bool)true);
                             ability4.Write(playerId);
@@ -166,8 +167,7 @@ namespace Ellaren.Adapt
                                 ability0.Write(bullet5.rotation);
                             }
                         }
-
-                        if (type == ShootAbility.WeaponType.Crossbow)
+                        else if (type == ShootAbility.WeaponType.Crossbow)
                         {
                             Vector2 posB = new Vector2(Program.gameObjects[-1].x, Program.gameObjects[-1].y);           // Boss pos
                             Vector2 posA = Funcs.CalculateDistance(new Vector2(x2, y2), dir2, 75f);     //  Bullet end pos
