@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Media;
 using Myra;
 using System.IO;
 using System.Threading;
-using XNAssets.Utility;
+using Myra.Utility;
 
 namespace Ellaren.Adapt {
     public class MainGame : Game {
@@ -25,7 +25,7 @@ namespace Ellaren.Adapt {
             Window.Title = "Adapt";
 
             MyraEnvironment.Game = this;
-            MyraEnvironment.DefaultAssetManager.AssetResolver = new XNAssets.FileAssetResolver(Path.Combine(PathUtils.ExecutingAssemblyDirectory, "Content"));
+            MyraEnvironment.DefaultAssetManager.AssetResolver = new Myra.Assets.FileAssetResolver(Path.Combine(PathUtils.ExecutingAssemblyDirectory, "Content"));
 
             // Appends a four-digit number, giving names from "Player1000" to "Player9999".
             Global.playerName += Global.rng.Next(1000, 10000);

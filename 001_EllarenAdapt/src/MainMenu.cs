@@ -1,6 +1,9 @@
+using Library;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using MonoGame.Extended;
+using Myra;
+using Myra.Graphics2D;
 using Myra.Graphics2D.Brushes;
 using Myra.Graphics2D.UI;
 using Myra.MML;
@@ -11,6 +14,7 @@ namespace Ellaren.Adapt
     public class MainMenu : IScene
     {
         private Panel frmMain;
+        private Desktop Desktop = new Desktop();
         public StatusCode StatusCode { get; private set; }
         /// <summary>
         /// The title grey starts at 40, the same as the clear colour in Draw, so the title is
@@ -100,7 +104,7 @@ namespace Ellaren.Adapt
                     HorizontalAlignment = HorizontalAlignment.Left,
                     VerticalAlignment = VerticalAlignment.Center,
 
-                    LabelFont = MyraEnvironment.DefaultAssetManager.Load<SpriteFont>("font/micross.fnt"),
+                    LabelFont = MyraEnvironment.DefaultAssetManager.Load<FontStashSharp.SpriteFontBase>("font/micross.fnt"),
                     LabelColor = Color.WhiteSmoke,
 
                     SelectionHoverBackground = new SolidBrush("#808080FF"),
@@ -414,7 +418,7 @@ namespace Ellaren.Adapt
                 btnStartGame = new TextButton()
                 {
                     Text = "GO",
-                    Font = MyraEnvironment.DefaultAssetManager.Load<SpriteFont>("font/micross.fnt"),
+                    Font = MyraEnvironment.DefaultAssetManager.Load<FontStashSharp.SpriteFontBase>("font/micross.fnt"),
                     PressedBackground = new SolidBrush(Color.Gray),
                     Left = 120,
                     Top = 455,
