@@ -2,6 +2,7 @@ extern alias server;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -64,12 +65,38 @@ namespace Ellaren.Adapt.Tests
         public static Boss Boss => (Boss)GameObjects[-1];
 
         /// <summary>
-        /// Makes the boss cast the given ability on its next frame, at (0, 0) where a place is drawn.
+        /// Makes the boss cast the given ability now, at (0, 0) where a place is drawn, and waits for it.
         /// </summary>
         public static void Cast(BossAbility ability)
         {
+            int index = (int)Get("abilityIndex");
             Set("rng", new FixedRandom((int)ability));
-            Set("bossAbilityCounter", 1e9);
+            WaitFor(() =>
+            {
+                if ((int)Get("abilityIndex") > index) return true;
+                Set("bossAbilityCounter", 1e9);
+                return false;
+            }, "the cast");
+        }
+
+        /// <summary>
+        /// Ends a boss ability now; the server sends it before it lists it, so this waits for the list.
+        /// </summary>
+        public static void End(BossAbility ability)
+        {
+            IBossAbility cast = null;
+            List<IBossAbility> casts = (List<IBossAbility>)Get("bossAbilities");
+            WaitFor(() => (cast = casts.ToArray().FirstOrDefault(x => x?.Ability == ability)) != null, "the cast");
+            cast.TimeRemaining = 0;
+        }
+
+        /// <summary>
+        /// Waits for Rage's bullets to leave the arena, so that they hurt no later test's player.
+        /// </summary>
+        public static void EndRage()
+        {
+            Bullet[] bullets = (Bullet[])Get("bullets");
+            WaitFor(() => !bullets.Any(b => b.live && b.bossOwner), "the boss's bullets to go");
         }
 
         public static void WaitFor(Func<bool> condition, string what, double seconds = 10)

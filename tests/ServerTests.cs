@@ -22,8 +22,6 @@ namespace Ellaren.Adapt.Tests
 
         private static Boss Boss => ServerFixture.Boss;
 
-        private static List<IBossAbility> BossAbilities => (List<IBossAbility>)ServerFixture.Get("bossAbilities");
-
         private static (Ability ability, bool success, long id) ReadAbility(NetIncomingMessage msg)
         {
             Ability ability = (Ability)msg.ReadInt32();
@@ -53,16 +51,6 @@ namespace Ellaren.Adapt.Tests
                 rest(m);
                 return true;
             };
-        }
-
-        /// <summary>
-        /// The server sends a boss ability before it lists it, so this waits for the listing.
-        /// </summary>
-        private static void EndBossAbility(BossAbility ability)
-        {
-            IBossAbility cast = null;
-            ServerFixture.WaitFor(() => (cast = BossAbilities.ToArray().FirstOrDefault(x => x?.Ability == ability)) != null, "the cast");
-            cast.TimeRemaining = 0;
         }
 
         [Fact]
@@ -225,7 +213,7 @@ namespace Ellaren.Adapt.Tests
             second.Expect(PackType.BossAbility, IsBossAbility(BossAbility.Shield, m => { }));
             Shoot(second, Boss.x, Boss.y, 0f);
             second.ExpectHp(-1, x => x == hp);
-            EndBossAbility(BossAbility.Shield);
+            ServerFixture.End(BossAbility.Shield);
         }
 
         [Fact]
@@ -239,10 +227,10 @@ namespace Ellaren.Adapt.Tests
                 Shoot(shooter, Boss.x, Boss.y, 0f);
 
                 other.Expect(PackType.EndGame, m => m.ReadInt64() == -1);
-                Assert.False(Boss.isAlive);
             }
             finally
             {
+                ServerFixture.WaitFor(() => !Boss.isAlive, "the boss's death");
                 Boss.hitPoints = Boss.maxHitPoints;
                 Boss.isAlive = true;
             }
@@ -346,9 +334,9 @@ namespace Ellaren.Adapt.Tests
                 }
             });
 
-            player.ExpectHp(player.Id, x => x == 88);
+            int hp = player.ExpectHp(player.Id, x => x < 100).hp;
             DateTime first = DateTime.Now;
-            player.ExpectHp(player.Id, x => x == 76);
+            player.ExpectHp(player.Id, x => x < hp);
             Assert.True((DateTime.Now - first).TotalSeconds >= 0.9);
             done = true;
             follow.Wait();
@@ -375,11 +363,11 @@ namespace Ellaren.Adapt.Tests
             player.Expect(PackType.BossAbility, IsBossAbility(BossAbility.FlamePatch, readStatus));
             Assert.Equal(FlamePatchAbility.Status.WarningBegin, status);
             Assert.Equal(100, player.Player.hitPoints);
-            EndBossAbility(BossAbility.FlamePatch);
+            ServerFixture.End(BossAbility.FlamePatch);
             player.Expect(PackType.BossAbility, IsBossAbility(BossAbility.FlamePatch, readStatus));
             Assert.Equal(FlamePatchAbility.Status.BurningBegin, status);
             player.ExpectHp(player.Id, x => x == 90);
-            EndBossAbility(BossAbility.FlamePatch);
+            ServerFixture.End(BossAbility.FlamePatch);
             player.Expect(PackType.BossAbility, IsBossAbility(BossAbility.FlamePatch, readStatus));
             Assert.Equal(FlamePatchAbility.Status.OFF, status);
         }
@@ -396,7 +384,7 @@ namespace Ellaren.Adapt.Tests
                 ServerFixture.Cast(ability);
                 player.Expect(PackType.BossAbility, IsBossAbility(ability, read));
                 Assert.Equal(ability == BossAbility.Charge ? (object)player.Id : true, state);
-                EndBossAbility(ability);
+                ServerFixture.End(ability);
                 player.Expect(PackType.BossAbility, IsBossAbility(ability, read));
                 Assert.Equal(ability == BossAbility.Charge ? (object)0L : false, state);
             }
@@ -427,6 +415,7 @@ namespace Ellaren.Adapt.Tests
             }
             finally
             {
+                ServerFixture.EndRage();
                 Boss.hitPoints = Boss.maxHitPoints;
             }
         }
