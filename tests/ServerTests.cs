@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Library;
 using Lidgren.Network;
 using Xunit;
@@ -324,7 +323,7 @@ namespace Ellaren.Adapt.Tests
         {
             using TestClient player = new TestClient(server, "Touched");
             bool done = false;
-            Task follow = Task.Run(() =>
+            Thread follow = new Thread(() =>
             {
                 while (!done)
                 {
@@ -333,13 +332,14 @@ namespace Ellaren.Adapt.Tests
                     Thread.Sleep(5);
                 }
             });
+            follow.Start();
 
             int hp = player.ExpectHp(player.Id, x => x < 100).hp;
             DateTime first = DateTime.Now;
             player.ExpectHp(player.Id, x => x < hp);
             Assert.True((DateTime.Now - first).TotalSeconds >= 0.9);
             done = true;
-            follow.Wait();
+            follow.Join();
 
             player.MoveTo(0, 0);
             player.Player.hitPoints = 0;
