@@ -1,6 +1,5 @@
 extern alias server;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Library;
