@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
@@ -337,8 +338,16 @@ namespace Ellaren.Adapt.Tests
 
                 host.Abilities.ActivateWeapon();
                 host.UpdateUntil(() => Global.bullets.Any(b => b.live && !b.bossOwner), "the bullet");
+                Global.gameObjects.Remove(-1);
+                host.Gameplay.Update(GameHost.Frame);
                 host.Abilities.ActivateSpecialAbility(player.pos, Vector2.Zero);
                 host.UpdateUntil(() => host.Abilities.ActiveAbilities.Contains((player.id, Ability.Heal)), "the heal");
+
+                IList queued = GameHost.Field<IList>(Global.particleEngine, "triggerList");
+                Global.particleEngine.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(10)));
+                Global.particleEngine.Trigger(ParticleId.Teleport, 500, 500, 0.5f);
+                Global.particleEngine.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(0.1)));
+                Assert.Single(queued);
             });
         }
 

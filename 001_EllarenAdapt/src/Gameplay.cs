@@ -412,7 +412,7 @@ namespace Ellaren.Adapt
                     else
                     {
                         // see if boss gets hit
-                        if (Vector2.Distance(Global.gameObjects[-1].pos, new Vector2(bullet.pos.X, bullet.pos.Y)) < 130)
+                        if (Global.gameObjects.ContainsKey(-1) && Vector2.Distance(Global.gameObjects[-1].pos, new Vector2(bullet.pos.X, bullet.pos.Y)) < 130)
                         {
                             bullet.live = false;
                             Global.particleEngine.Trigger(ParticleId.BloodSplatterGreen, bullet.pos.X, bullet.pos.Y);

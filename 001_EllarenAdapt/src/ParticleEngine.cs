@@ -515,22 +515,22 @@ namespace Ellaren.Adapt
             foreach (var p in particleEffects.Values)
             {
                 p.Update((float) gameTime.ElapsedGameTime.TotalSeconds);
+			}
 
-				for (int i = 0; i < triggerList.Count; i++)
+			for (int i = 0; i < triggerList.Count; i++)
+			{
+				var t = triggerList[i];
+				// Firing happens before timeLeft is reduced, which guarantees at least one
+				// emission per queued trigger.
+				Trigger(t.id, t.pos.X, t.pos.Y);
+				t.timeLeft -= (float)gameTime.ElapsedGameTime.TotalSeconds;
+				if (t.timeLeft <= 0f)
 				{
-					var t = triggerList[i];
-					// Firing happens before timeLeft is reduced, which guarantees at least one
-					// emission per queued trigger.
-					Trigger(t.id, t.pos.X, t.pos.Y);
-					t.timeLeft -= (float)gameTime.ElapsedGameTime.TotalSeconds;
-					if (t.timeLeft <= 0f)
-					{
-						// Remove matches by reference because DurationTrigger is a class, so only
-						// this entry is removed even when other entries hold equal values.
-						triggerList.Remove(t);
-						// Steps back so the entry that shifted into slot i is not skipped.
-						i--;
-					}
+					// Remove matches by reference because DurationTrigger is a class, so only
+					// this entry is removed even when other entries hold equal values.
+					triggerList.Remove(t);
+					// Steps back so the entry that shifted into slot i is not skipped.
+					i--;
 				}
 			}
         }
