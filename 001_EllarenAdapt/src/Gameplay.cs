@@ -84,6 +84,7 @@ namespace Ellaren.Adapt
                     Global.rng.Next(0, rAmount) / 100, 0, 0));
             }
 
+            Global.client?.Shutdown("New game");
             Global.client = new NetClient(new NetPeerConfiguration("vampGame"));
             Global.client.Start();
 
@@ -610,6 +611,7 @@ namespace Ellaren.Adapt
                                 // placeholder path above.
                                 var obj = Global.gameObjects[playerInfo.id];
                                 obj.name = playerInfo.name;
+                                obj.type = playerInfo.type;
                                 obj.texture = TextureFromType(playerInfo.type);
                                 obj.col.R = playerInfo.colR;
                                 obj.col.G = playerInfo.colG;

@@ -200,6 +200,11 @@ namespace Lidgren.Network
             }
         }
 
+        internal void Close()
+        {
+            tcp.Close();
+        }
+
         /// <summary>
         /// The reader thread: hands each frame to the peer until the connection ends.
         /// </summary>
@@ -403,6 +408,15 @@ namespace Lidgren.Network
                 current.Send(NetConnection.Frame.Bye, msg.data.ToArray());
                 current.EndSending();
             }
+        }
+
+        /// <summary>
+        /// Says goodbye and closes the connection at once, which ends its reader thread.
+        /// </summary>
+        public void Shutdown(string bye)
+        {
+            Disconnect(bye);
+            connection?.Close();
         }
 
         public void SendMessage(NetOutgoingMessage msg, NetDeliveryMethod method)
