@@ -46,7 +46,7 @@ namespace Ellaren.Adapt.Tests
             MethodInfo main = Program.GetMethod("Main", Static);
             new Thread(() => main.Invoke(null, new object[] { new[] { Port.ToString() } })) { IsBackground = true }.Start();
             WaitFor(() => Output.Contains("Server started"), "the server to start");
-            Set("bossAbilityRate", 1e9);
+            HoldTimer();
         }
 
         public string Output
@@ -77,6 +77,20 @@ namespace Ellaren.Adapt.Tests
                 Set("bossAbilityCounter", 1e9);
                 return false;
             }, "the cast");
+            HoldTimer();
+        }
+
+        /// <summary>
+        /// Puts the boss's ability timer far back, so that it casts only what a test asks for.
+        /// </summary>
+        private static void HoldTimer()
+        {
+            WaitFor(() =>
+            {
+                if ((double)Get("bossAbilityCounter") < 0) return true;
+                Set("bossAbilityCounter", -1e9);
+                return false;
+            }, "the timer to hold");
         }
 
         /// <summary>

@@ -482,6 +482,10 @@ namespace Ellaren.Adapt
             {
                 bossAbilityRate = 25.0;
             }
+            else
+            {
+                bossAbilityRate = 30.0;
+            }
 
             Boss boss = (Boss) gameObjects[-1L];
             int currentHitPercent = boss.hitPoints * 100 / boss.maxHitPoints;
