@@ -21,9 +21,9 @@ namespace Ellaren.Adapt
 
             IAbility abilityObject = abilityData[(playerId, ability)];
 
-            NetOutgoingMessage ability0 = Program.server.CreateMessage();
-            ability0.Write((int)PackType.Ability);
-            ability0.Write((int)ability);
+            NetOutgoingMessage abilityMsg = Program.server.CreateMessage();
+            abilityMsg.Write((int)PackType.Ability);
+            abilityMsg.Write((int)ability);
 
             switch (ability)
             {
@@ -33,23 +33,23 @@ namespace Ellaren.Adapt
                     {
                         abilityObject.LastActivation = now;
 
-                        float x24 = msg.ReadFloat();
-                        float y24 = msg.ReadFloat();
-                        float dir24 = msg.ReadFloat();
-                        float dis24 = msg.ReadFloat();
+                        float oldX = msg.ReadFloat();
+                        float oldY = msg.ReadFloat();
+                        float newX = msg.ReadFloat();
+                        float newY = msg.ReadFloat();
 
-                        ability0.Write((bool)true);
-                        ability0.Write(playerId);
-                        ability0.Write(x24);
-                        ability0.Write(y24);
-                        ability0.Write(dir24);
-                        ability0.Write(dis24);
-                        Program.server.SendToAll(ability0, NetDeliveryMethod.ReliableOrdered);
+                        abilityMsg.Write(true);
+                        abilityMsg.Write(playerId);
+                        abilityMsg.Write(oldX);
+                        abilityMsg.Write(oldY);
+                        abilityMsg.Write(newX);
+                        abilityMsg.Write(newY);
+                        Program.server.SendToAll(abilityMsg, NetDeliveryMethod.ReliableOrdered);
                     }
                     else
                     {
-                        ability0.Write((bool)false);
-                        Program.server.SendMessage(ability0, msg.SenderConnection, NetDeliveryMethod.ReliableOrdered);
+                        abilityMsg.Write(false);
+                        Program.server.SendMessage(abilityMsg, msg.SenderConnection, NetDeliveryMethod.ReliableOrdered);
                     }
 
                     break;
@@ -60,19 +60,19 @@ namespace Ellaren.Adapt
                     {
                         abilityObject.LastActivation = now;
 
-                        float x3 = msg.ReadFloat();
-                        float y3 = msg.ReadFloat();
-                        Player player3 = Program.connectedPlayers[playerId];
+                        float x = msg.ReadFloat();
+                        float y = msg.ReadFloat();
+                        Player player = Program.connectedPlayers[playerId];
 
-                        ability0.Write((bool)true);
-                        ability0.Write(playerId);
-                        ability0.Write(x3);
-                        ability0.Write(y3);
+                        abilityMsg.Write(true);
+                        abilityMsg.Write(playerId);
+                        abilityMsg.Write(x);
+                        abilityMsg.Write(y);
                         if (!Program.gameObjects.ContainsKey(-playerId))
                         {
-                            Program.gameObjects.Add(-playerId, new GameObject(-playerId, 1, player3.name + "'s turret", x3, y3, 0f, 48, 48, player3.colR, player3.colG, player3.colB, 50, 50));
+                            Program.gameObjects.Add(-playerId, new GameObject(-playerId, 1, player.name + "'s turret", x, y, 0f, 48, 48, player.colR, player.colG, player.colB, 50, 50));
                         }
-                        Program.server.SendToAll(ability0, NetDeliveryMethod.ReliableOrdered);
+                        Program.server.SendToAll(abilityMsg, NetDeliveryMethod.ReliableOrdered);
                     }
 
                     break;
@@ -82,20 +82,20 @@ namespace Ellaren.Adapt
                     {
                         abilityObject.LastActivation = now;
 
-                        ability0.Write((bool)true);
-                        ability0.Write(playerId);
-                        ability0.Write((bool)true);
-                        Program.server.SendToAll(ability0, NetDeliveryMethod.ReliableOrdered);
+                        abilityMsg.Write(true);
+                        abilityMsg.Write(playerId);
+                        abilityMsg.Write(true);
+                        Program.server.SendToAll(abilityMsg, NetDeliveryMethod.ReliableOrdered);
 
                         Task.Delay(5000).ContinueWith(x =>
                         {
-                            NetOutgoingMessage ability4 = Program.server.CreateMessage();
-                            ability4.Write((int)PackType.Ability);
-                            ability4.Write((int)ability);
-                            ability4.Write((bool)true);
-                            ability4.Write(playerId);
-                            ability4.Write((bool)false);
-                            Program.server.SendToAll(ability4, NetDeliveryMethod.ReliableOrdered);
+                            NetOutgoingMessage endMsg = Program.server.CreateMessage();
+                            endMsg.Write((int)PackType.Ability);
+                            endMsg.Write((int)ability);
+                            endMsg.Write(true);
+                            endMsg.Write(playerId);
+                            endMsg.Write(false);
+                            Program.server.SendToAll(endMsg, NetDeliveryMethod.ReliableOrdered);
                         });
                     }
                     break;
@@ -106,21 +106,21 @@ namespace Ellaren.Adapt
                     {
                         abilityObject.LastActivation = now;
 
-                        ability0.Write((bool)true);
-                        ability0.Write(playerId);
-                        ability0.Write((bool)true);
-                        Program.server.SendToAll(ability0, NetDeliveryMethod.ReliableOrdered);
+                        abilityMsg.Write(true);
+                        abilityMsg.Write(playerId);
+                        abilityMsg.Write(true);
+                        Program.server.SendToAll(abilityMsg, NetDeliveryMethod.ReliableOrdered);
                         abilityObject.IsActive = true;
                         Task.Delay(10000).ContinueWith(x =>
                         {
                             abilityObject.IsActive = false;
-                            NetOutgoingMessage ability4 = Program.server.CreateMessage();
-                            ability4.Write((int)PackType.Ability);
-                            ability4.Write((int)ability);
-                            ability4.Write((bool)true);
-                            ability4.Write(playerId);
-                            ability4.Write((bool)false);
-                            Program.server.SendToAll(ability4, NetDeliveryMethod.ReliableOrdered);
+                            NetOutgoingMessage endMsg = Program.server.CreateMessage();
+                            endMsg.Write((int)PackType.Ability);
+                            endMsg.Write((int)ability);
+                            endMsg.Write(true);
+                            endMsg.Write(playerId);
+                            endMsg.Write(false);
+                            Program.server.SendToAll(endMsg, NetDeliveryMethod.ReliableOrdered);
                         });
                     }
 
@@ -134,78 +134,78 @@ namespace Ellaren.Adapt
 
                         abilityObject.LastActivation = now;
 
-                        float x2 = msg.ReadFloat();
-                        float y2 = msg.ReadFloat();
-                        float dir2 = msg.ReadFloat();
+                        float x = msg.ReadFloat();
+                        float y = msg.ReadFloat();
+                        float dir = msg.ReadFloat();
                         bool hit = false;
 
-                        ability0.Write((bool)true);
-                        ability0.Write(playerId);
-                        ability0.Write((int)type);
+                        abilityMsg.Write(true);
+                        abilityMsg.Write(playerId);
+                        abilityMsg.Write((int)type);
 
                         if (type == ShootAbility.WeaponType.Shotgun)
                         {
-                            ability0.Write(7);
+                            abilityMsg.Write(7);
 
                             for (int i = -3; i <= 3; i++)
                             {
-                                Bullet bullet5 = Program.bullets[Program.bulletIndex];
-                                bullet5.pos.X = x2;
-                                bullet5.pos.Y = y2;
-                                bullet5.rotation = dir2 + i * 0.1f;
-                                bullet5.live = true;
-                                bullet5.bossOwner = false;
-                                bullet5.speed = 1f;
+                                Bullet bullet = Program.bullets[Program.bulletIndex];
+                                bullet.pos.X = x;
+                                bullet.pos.Y = y;
+                                bullet.rotation = dir + i * 0.1f;
+                                bullet.live = true;
+                                bullet.bossOwner = false;
+                                bullet.speed = 1f;
                                 Program.bulletIndex++;
-                                if (Program.bulletIndex >= 1000)
+                                if (Program.bulletIndex >= Program.bullets.Length)
                                 {
                                     Program.bulletIndex = 0;
                                 }
 
-                                ability0.Write(x2);
-                                ability0.Write(y2);
-                                ability0.Write(bullet5.rotation);
+                                abilityMsg.Write(x);
+                                abilityMsg.Write(y);
+                                abilityMsg.Write(bullet.rotation);
                             }
                         }
                         else if (type == ShootAbility.WeaponType.Crossbow)
                         {
-                            Vector2 posB = new Vector2(Program.gameObjects[-1].x, Program.gameObjects[-1].y);           // Boss pos
-                            Vector2 posA = Funcs.CalculateDistance(new Vector2(x2, y2), dir2, 75f);     //  Bullet end pos
+                            Vector2 bossPos = new Vector2(Program.gameObjects[-1].x, Program.gameObjects[-1].y);
+                            Vector2 endPos = Funcs.CalculateDistance(new Vector2(x, y), dir, 75f);
 
-                            if (Math.Abs(System.Numerics.Vector2.Distance(posB, posA)) < 180)
+                            if (Math.Abs(Vector2.Distance(bossPos, endPos)) < 180)
                             {
                                 hit = true;
                             }
 
-                            ability0.Write(0); // How many bullets?
-                            ability0.Write(posA.X);
-                            ability0.Write(posA.Y);
-                            ability0.Write(dir2);
-                            ability0.Write(hit);
+                            abilityMsg.Write(0); // How many bullets?
+                            abilityMsg.Write(endPos.X);
+                            abilityMsg.Write(endPos.Y);
+                            abilityMsg.Write(dir);
+                            abilityMsg.Write(hit);
                         }
                         else
                         {
-                            ability0.Write(1); // How many bullets?
-                            Bullet bullet6 = Program.bullets[Program.bulletIndex];
-                            bullet6.pos.X = x2;
-                            bullet6.pos.Y = y2;
-                            bullet6.rotation = dir2;
-                            bullet6.live = true;
-                            bullet6.bossOwner = false;
-                            bullet6.speed = 1f;
+                            abilityMsg.Write(1); // How many bullets?
+                            Bullet bullet = Program.bullets[Program.bulletIndex];
+                            bullet.pos.X = x;
+                            bullet.pos.Y = y;
+                            bullet.rotation = dir;
+                            bullet.live = true;
+                            bullet.bossOwner = false;
+                            bullet.speed = 1f;
                             Program.bulletIndex++;
-                            if (Program.bulletIndex >= 1000)
+                            if (Program.bulletIndex >= Program.bullets.Length)
                             {
                                 Program.bulletIndex = 0;
                             }
 
-                            ability0.Write(x2);
-                            ability0.Write(y2);
-                            ability0.Write(dir2);
+                            abilityMsg.Write(x);
+                            abilityMsg.Write(y);
+                            abilityMsg.Write(dir);
                         }
-                        Program.server.SendToAll(ability0, NetDeliveryMethod.ReliableOrdered);
+                        Program.server.SendToAll(abilityMsg, NetDeliveryMethod.ReliableOrdered);
 
-                        if (hit == true)
+                        if (hit)
                         {
                             Program.gameObjects[-1].hitPoints -= 50;
                             if (Program.gameObjects[-1].hitPoints < 0)
@@ -223,14 +223,14 @@ namespace Ellaren.Adapt
                     }
                     else
                     {
-                        ability0.Write((bool)false);
-                        Program.server.SendMessage(ability0, msg.SenderConnection, NetDeliveryMethod.ReliableOrdered);
+                        abilityMsg.Write(false);
+                        Program.server.SendMessage(abilityMsg, msg.SenderConnection, NetDeliveryMethod.ReliableOrdered);
                     }
 
                     break;
 
                 default:
-                    ability0.Write((bool)false);
+                    abilityMsg.Write(false);
                     break;
             }
         }
