@@ -34,7 +34,7 @@ namespace Ellaren.Adapt
             if (connectedPlayers.Count > 0)
             {
                 NetOutgoingMessage tempMsg = server.CreateMessage();
-                tempMsg.Write(1);
+                tempMsg.Write((Int32)PackType.PosChResponse);
                 tempMsg.Write(connectedPlayers.Count + gameObjects.Count);
                 foreach (KeyValuePair<long, Player> node in connectedPlayers)
                 {
@@ -69,7 +69,7 @@ namespace Ellaren.Adapt
                 Console.WriteLine($"Starting server on port {port}...");
                 rng = new Random();
 
-                for (int i = 0; i < 1000; i++)
+                for (int i = 0; i < bullets.Length; i++)
                 {
                     bullets[i] = new Bullet(0, 0, 0, false);
                 }
@@ -85,7 +85,6 @@ namespace Ellaren.Adapt
                 gameObjects.Add(-1L, new Boss(500, 400, Library.Direction.Right | Library.Direction.Down));
 
                 Console.WriteLine("Server started");
-                TimeSpan elapsedTime = TimeSpan.Zero;
                 DateTime prevTime = DateTime.Now;
 
                 while (true)
@@ -242,9 +241,9 @@ namespace Ellaren.Adapt
                 {
                     Vector2 playerPos = new Vector2(node.Value.x, node.Value.y);
 
-                    var dist1 = Vector2.Distance(bossPos, playerPos);
+                    var dist = Vector2.Distance(bossPos, playerPos);
 
-                    if (Math.Abs(dist1) < 152)
+                    if (Math.Abs(dist) < 152)
                     {
                         node.Value.hitPoints -= (10 + (connectedPlayers.Count * 2));
                         if (node.Value.hitPoints < 0)
@@ -281,8 +280,8 @@ namespace Ellaren.Adapt
                     {
                         foreach (var node in connectedPlayers.Values)
                         {
-                            var dist2 = Vector2.Distance(new Vector2(node.x, node.y), bullet.pos);
-                            if (Math.Abs(dist2) < 22)
+                            var dist = Vector2.Distance(new Vector2(node.x, node.y), bullet.pos);
+                            if (Math.Abs(dist) < 22)
                             {
                                 bullet.live = false;
                                 node.hitPoints -= (5 + (connectedPlayers.Count * 2));
@@ -299,8 +298,8 @@ namespace Ellaren.Adapt
                     }
                     else
                     {
-                        var dist2 = Vector2.Distance(bossPos, bullet.pos);
-                        if (Math.Abs(dist2) < 130)
+                        var dist = Vector2.Distance(bossPos, bullet.pos);
+                        if (Math.Abs(dist) < 130)
                         {
                             bullet.live = false;
                             if (damageAsHealth)
@@ -361,9 +360,9 @@ namespace Ellaren.Adapt
                         }
                         var bossSource = gameObjects[-1];
                         var pos = new Vector2(bossSource.x, bossSource.y);
-                        var dist3 = Vector2.Distance(sourcePos, pos);
+                        var bossDist = Vector2.Distance(sourcePos, pos);
 
-                        if (Math.Abs(dist3) <= 200)
+                        if (Math.Abs(bossDist) <= 200)
                         {
                             if (bossSource.hitPoints < bossSource.maxHitPoints)
                             {
@@ -519,7 +518,7 @@ namespace Ellaren.Adapt
                         abilityMsg.Write(abilityIndex);
                         abilityMsg.Write(x);
                         abilityMsg.Write(y);
-                        abilityMsg.Write(1);
+                        abilityMsg.Write((Int32)FlamePatchAbility.Status.WarningBegin);
                         server.SendToAll(abilityMsg, NetDeliveryMethod.UnreliableSequenced);
                         bossAbilities.Add(new FlamePatchAbility(abilityIndex++,x,y,FlamePatchAbility.Status.WarningBegin));
                         break;
@@ -563,7 +562,7 @@ namespace Ellaren.Adapt
                         Console.WriteLine("Activating ability: " + ability.ToString());
                         
                         abilityMsg.Write((Int32)PackType.BossAbility);
-                        abilityMsg.Write(4);
+                        abilityMsg.Write((Int32)BossAbility.Rage);
                         abilityMsg.Write(abilityIndex++);
                         abilityMsg.Write(36);
                         for (int i = 0; i < 36; i++)
@@ -580,7 +579,7 @@ namespace Ellaren.Adapt
                             bullet.bossOwner = true;
                             bullet.speed = 1.0f / 3.0f;
                             bulletIndex++;
-                            if (bulletIndex >= 1000)
+                            if (bulletIndex >= bullets.Length)
                             {
                                 bulletIndex = 0;
                             }
@@ -617,12 +616,12 @@ namespace Ellaren.Adapt
                             {
                                 flamePatch.status = FlamePatchAbility.Status.BurningBegin;
                                 flamePatch.TimeRemaining = 10;
-                                tmpMsg.Write(2);
+                                tmpMsg.Write((Int32)FlamePatchAbility.Status.BurningBegin);
                                 server.SendToAll(tmpMsg, NetDeliveryMethod.UnreliableSequenced);
                             }
                             else
                             {
-                                tmpMsg.Write(0);
+                                tmpMsg.Write((Int32)FlamePatchAbility.Status.OFF);
                                 server.SendToAll(tmpMsg, NetDeliveryMethod.UnreliableSequenced);
                                 flamePatch.IsActive = false;
                             }
@@ -632,8 +631,8 @@ namespace Ellaren.Adapt
                             DateTime now = DateTime.Now;
                             foreach (Player node in connectedPlayers.Values)
                             {
-                                var dist2 = Vector2.Distance(new Vector2(node.x, node.y), flamePatch.position);
-                                if (Math.Abs(dist2) < 282)
+                                var dist = Vector2.Distance(new Vector2(node.x, node.y), flamePatch.position);
+                                if (Math.Abs(dist) < 282)
                                 {
                                     if ((now - node.invulnerability).TotalSeconds >= 1.0f)
                                     {
@@ -706,8 +705,8 @@ namespace Ellaren.Adapt
 
         private static void UpdateTurretAI(TimeSpan elapsedTime)
         {
-            var newTurrets = gameObjects.Values.Count(x => x.type == (Int32)PackType.Turret);
-            if (newTurrets > 0)
+            var turretCount = gameObjects.Values.Count(x => x.type == (Int32)PackType.Turret);
+            if (turretCount > 0)
             {
                 Boss boss = (Boss) gameObjects[-1L];
                 var bossPos = new Vector2(boss.x, boss.y);
@@ -720,7 +719,7 @@ namespace Ellaren.Adapt
                 bulletsMsg.Write(true);
                 bulletsMsg.Write(0L);
                 bulletsMsg.Write((Int32)AbilityAction.Fire);
-                bulletsMsg.Write(newTurrets);
+                bulletsMsg.Write(turretCount);
 
                 foreach (var node in gameObjects.Values)
                 {
@@ -738,7 +737,7 @@ namespace Ellaren.Adapt
                             bullet.bossOwner = false;
                             bullet.speed = 1.0f;
                             bulletIndex++;
-                            if (bulletIndex >= 1000)
+                            if (bulletIndex >= bullets.Length)
                             {
                                 bulletIndex = 0;
                             }
@@ -746,11 +745,11 @@ namespace Ellaren.Adapt
                             bulletsMsg.Write(node.x);
                             bulletsMsg.Write(node.y);
                             bulletsMsg.Write(node.rotation);
-                            newTurrets++;
+                            turretCount++;
 
                             var turretPos = new Vector2(node.x, node.y);
-                            var dist2 = Vector2.Distance(bossPos, turretPos);
-                            if (Math.Abs(dist2) < 164)
+                            var dist = Vector2.Distance(bossPos, turretPos);
+                            if (Math.Abs(dist) < 164)
                             {
                                 node.hitPoints -= 10;
                                 NetSender.Send<HpChange>(server, PackType.HpChange,
