@@ -168,9 +168,9 @@ namespace Ellaren.Adapt {
                     int type = inc.ReadInt32();
                     int amount = inc.ReadInt32();
 
-                    // Type 4 sends a single position with a hit flag instead of a bullet list, and
-                    // its amount field is read but not used.
-                    if (type == 4) {
+                    // The Crossbow (the sword's strike) sends a single position with a hit flag
+                    // instead of a bullet list, and its amount field is read but not used.
+                    if (type == (int) ShootAbility.WeaponType.Crossbow) {
                         x = inc.ReadFloat();
                         y = inc.ReadFloat();
                         float rotation = inc.ReadFloat();
@@ -229,20 +229,20 @@ namespace Ellaren.Adapt {
                     var status = (FlamePatchAbility.Status) inc.ReadInt32();
                     // The cast throws InvalidCastException if another ability type already holds
                     // this id.
-                    var abil = (FlamePatchAbility) BossAbilities.FirstOrDefault(x => x.ID == id);
-                    if (abil == null) {
-                        abil = new FlamePatchAbility(id, x, y, status);
-                        BossAbilities.Add(abil);
+                    var flamePatch = (FlamePatchAbility) BossAbilities.FirstOrDefault(x => x.ID == id);
+                    if (flamePatch == null) {
+                        flamePatch = new FlamePatchAbility(id, x, y, status);
+                        BossAbilities.Add(flamePatch);
                     } else {
-                        abil.position.X = x;
-                        abil.position.Y = y;
-                        abil.status = status;
+                        flamePatch.position.X = x;
+                        flamePatch.position.Y = y;
+                        flamePatch.status = status;
                     }
 
                     // Marks the patch inactive so the CleanupOldAbilities call at the end of this
                     // method removes it.
                     if (status == FlamePatchAbility.Status.OFF) {
-                        abil.IsActive = false;
+                        flamePatch.IsActive = false;
                     }
 
                     break;
@@ -250,16 +250,16 @@ namespace Ellaren.Adapt {
                 case BossAbility.Invisibility:
                     bool invisible = inc.ReadBoolean();
 
-                    var abil2 = (Invisibility) BossAbilities.FirstOrDefault(x => x.ID == id);
-                    if (abil2 == null) {
+                    var invisibility = (Invisibility) BossAbilities.FirstOrDefault(x => x.ID == id);
+                    if (invisibility == null) {
                         if (invisible) {
-                            abil2 = new Invisibility(id);
-                            BossAbilities.Add(abil2);
+                            invisibility = new Invisibility(id);
+                            BossAbilities.Add(invisibility);
                         }
                     } else {
                         // Any message for an existing entry deactivates it, whatever the flag, and
                         // cleanup then removes it.
-                        abil2.IsActive = false;
+                        invisibility.IsActive = false;
                     }
 
                     break;
@@ -267,14 +267,14 @@ namespace Ellaren.Adapt {
                 case BossAbility.Shield:
                     bool shield = inc.ReadBoolean();
 
-                    var abil3 = (ShieldAbility) BossAbilities.FirstOrDefault(x => x.ID == id);
-                    if (abil3 == null) {
+                    var shieldAbility = (ShieldAbility) BossAbilities.FirstOrDefault(x => x.ID == id);
+                    if (shieldAbility == null) {
                         if (shield) {
-                            abil3 = new ShieldAbility(id);
-                            BossAbilities.Add(abil3);
+                            shieldAbility = new ShieldAbility(id);
+                            BossAbilities.Add(shieldAbility);
                         }
                     } else {
-                        abil3.IsActive = false;
+                        shieldAbility.IsActive = false;
                     }
                     break;
 
@@ -345,8 +345,7 @@ namespace Ellaren.Adapt {
             }
 
             NetOutgoingMessage outmsg = Global.client.CreateMessage();
-            // Leading int 8 is the message type tag the server reads first.
-            outmsg.Write(8);
+            outmsg.Write((int) PackType.ActivateAbility);
             outmsg.Write((int) Ability.Shoot);
 
             outmsg.Write(Global.player.pos.X);
@@ -364,7 +363,7 @@ namespace Ellaren.Adapt {
             }
 
             NetOutgoingMessage outmsg = Global.client.CreateMessage();
-            outmsg.Write(8);
+            outmsg.Write((int) PackType.ActivateAbility);
             outmsg.Write((int) specialAbility.Ability);
 
             switch (specialAbility.Ability) {
@@ -412,10 +411,10 @@ namespace Ellaren.Adapt {
             } else {
                 // Splits the time into whole seconds and tenths. Example: 6.47 s becomes 6 and 4,
                 // shown as "6.4".
-                int part1 = (int) abilityCooldown;
-                int part2 = (int) ((abilityCooldown * 10) % 10);
+                int seconds = (int) abilityCooldown;
+                int tenths = (int) ((abilityCooldown * 10) % 10);
 
-                sb.DrawString(Global.font, string.Format("{0} cooldown: {1}.{2}", specialAbility.Ability.ToString(), part1, part2), new Vector2(20, 20),
+                sb.DrawString(Global.font, string.Format("{0} cooldown: {1}.{2}", specialAbility.Ability.ToString(), seconds, tenths), new Vector2(20, 20),
                     (abilityCooldown > 0) ? Color.Red : Color.White);
             }
         }
