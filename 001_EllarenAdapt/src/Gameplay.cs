@@ -56,7 +56,7 @@ namespace Ellaren.Adapt
 
             // Fills a pool of 1000 dead bullets. Update and Draw walk the whole array and skip
             // entries whose live flag is false.
-            for (int i = 0; i < 1000; i++)
+            for (int i = 0; i < Global.bullets.Length; i++)
             {
                 Global.bullets[i] = new Bullet(0, 0, 0, false);
             }
@@ -294,7 +294,7 @@ namespace Ellaren.Adapt
                     {
                         // The fill width is the bar width times hp / max. For example, 50 of 200
                         // hp fills a quarter of pbar.
-                        float quotient = (float)gameObject.hitPoints / (float)gameObject.maxHitPoints;
+                        float quotient = (float)gameObject.hitPoints / gameObject.maxHitPoints;
                         Global.sb.Draw(Textures.pixel,
                             new Rectangle((int)(gameObject.pos.X - Textures.pbar.Width / 2),
                                           (int)(gameObject.pos.Y - gameObject.texture.Height / 2 - 8),
@@ -363,7 +363,6 @@ namespace Ellaren.Adapt
 
         private void WaitConnect()
         {
-            LoginPackResponse loginResponse = new LoginPackResponse();
             // Busy polling without sleep for up to 10 seconds. Global.connected is set only by an
             // approved LoginResponse.
             var timeWaited = DateTime.Now;
@@ -428,13 +427,12 @@ namespace Ellaren.Adapt
         {
             var mouseState = Mouse.GetState();
 
-            // The names are swapped: dX holds the y difference and dY the x difference, so Atan2
-            // gets (y, x) as it expects. Adding π/2 makes 0 point up. For example, a mouse
-            // straight to the right gives 0 + π/2, and sin(π/2) = 1 moves bullets +x.
-            var dX = mouseState.Y - Global.player.pos.Y;
-            var dY = mouseState.X - Global.player.pos.X;
+            // Adding π/2 makes 0 point up. For example, a mouse straight to the right gives 0 + π/2,
+            // and sin(π/2) = 1 moves bullets +x.
+            var dY = mouseState.Y - Global.player.pos.Y;
+            var dX = mouseState.X - Global.player.pos.X;
             Global.player.rotation =
-                (float)Math.Atan2(dX, dY) + (float)(Math.PI / 2);
+                (float)Math.Atan2(dY, dX) + (float)(Math.PI / 2);
 
             if (mouseState.LeftButton == ButtonState.Pressed)
             {
@@ -664,18 +662,18 @@ namespace Ellaren.Adapt
                             break;
                             case PackType.Ability:
                             {
-                                var a = (Ability)incMsg.ReadInt32();
-                                var on = incMsg.ReadBoolean();
+                                var ability = (Ability)incMsg.ReadInt32();
+                                var success = incMsg.ReadBoolean();
 
-                                abilityMgr.ProcessAbility(a, on, incMsg);
+                                abilityMgr.ProcessAbility(ability, success, incMsg);
                             }
                             break;
                             case PackType.BossAbility:
                             {
                                 var ability = (BossAbility)incMsg.ReadInt32();
-                                var cooldown = incMsg.ReadInt32();
+                                var id = incMsg.ReadInt32();
 
-                                abilityMgr.ProcessBossAbility(ability, cooldown, incMsg);
+                                abilityMgr.ProcessBossAbility(ability, id, incMsg);
                             }
                             break;
                             case PackType.Death:
